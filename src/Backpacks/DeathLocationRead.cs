@@ -1,0 +1,18 @@
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using SolvaVik.Automation;
+using UnityEngine;
+
+namespace SolvaVik.Backpacks
+{
+    /// <summary>
+    /// Three outcomes, so a Legacy read can be told apart from an Invalid one.
+    /// </summary>
+    internal enum DeathLocationRead
+    {
+        Legacy,
+        Valid,
+        Invalid
+    }
+}
