@@ -185,7 +185,9 @@ public sealed class Host : IDisposable
     {
         ZDO zdo = this[number];
         GameObject loaded = ZNetScene.instance.FindInstance(zdo.m_uid);
-        if (zdo.GetOwner() == ZDOMan.GetSessionID() && loaded != null) loaded.GetComponent<Door>().RPC_UseDoor(peer, true);
+        // A chest a player opens is marked in use.
+        if (ZNetScene.instance.GetPrefab(zdo.GetPrefab()).GetComponent<Container>() != null) PeerUpdate(zdo, chest => chest.Set(ZDOVars.s_inUse, 1));
+        else if (zdo.GetOwner() == ZDOMan.GetSessionID() && loaded != null) loaded.GetComponent<Door>().RPC_UseDoor(peer, true);
         else PeerUpdate(zdo, door => door.Set(ZDOVars.s_state, 1));
     }
 
@@ -224,8 +226,13 @@ public sealed class Host : IDisposable
         {
             var report = new ZPackage();
             report.Write(backpack);
-            ZDO held = ZDOMan.instance.GetZDO(backpack);
-            report.Write(held == null ? new byte[0] : held.GetByteArray(ZDOVars.s_items, new byte[0]));
+            // The client saves the backpack's inventory as it holds it.
+            var items = new Inventory("", null, 0, 0);
+            byte[] saved = ZDOMan.instance.GetZDO(backpack)?.GetByteArray(ZDOVars.s_items);
+            if (saved != null) items.Load(new ZPackage(saved));
+            var held = new ZPackage();
+            items.Save(held);
+            report.Write(held.GetArray());
             BackpackDeathPlacement.Write(report, character.m_uid, new BackpackDeathLocation
             {
                 DeathPoint = position,

@@ -83,9 +83,10 @@ namespace SolvaVik.Automation
                 if (smelter.m_fuelItem != null)
                 {
                     string fuelName = smelter.m_fuelItem.m_itemData.m_shared.m_name;
-                    // One item at a time, so capacity and reserve are checked again each time.
+                    // One item at a time, so capacity and reserve are checked again each time; part-burnt
+                    // fuel counts as a whole unit, so the station never passes its maximum.
                     while (fuelMoved < job.MaxFuelTransfers
-                        && ServerQoLRules.HasProcessorCapacity(smelter.m_maxFuel, stationZdo.GetFloat(ZDOVars.s_fuel))
+                        && ServerQoLRules.HasProcessorCapacity(smelter.m_maxFuel, (float)Math.Ceiling(stationZdo.GetFloat(ZDOVars.s_fuel)))
                         && ServerQoLRules.AvailableAboveReserve(inventory.CountItems(fuelName), job.LeaveFuel) > 0)
                     {
                         inventory.RemoveItem(fuelName, 1);
