@@ -13,7 +13,7 @@ public sealed class AutoDoorsTests : PluginTest
         Run("join 1 Ann 0 0", "build wood_door 2 0", "build wood_door 3 0 1", "open #2 1", "wait 2", "open #3 1", "wait 2.8");
         Assert.Equal(1, State(2));
         Assert.Equal(1, State(3));
-        Run("wait 0.4");
+        Run("wait 0.5");
         Assert.Equal(0, State(2));
         Assert.Equal(1, State(3));
         Assert.Contains(new KeyValuePair<long, ZDOID>(0L, Host[2].m_uid), ZDOMan.instance.ForceSent);

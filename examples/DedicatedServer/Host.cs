@@ -110,6 +110,8 @@ public sealed class Host : IDisposable
             ZRoutedRpc.instance.Receive(id, "RHSQOL_ProcessChestReady_v1", "1");
         }
         Console.WriteLine("peer " + id + " (" + name + ") joined, character " + Name(peer.m_characterID));
+        // One frame, in which the server first sees the new character.
+        Wait(FrameSeconds);
     }
 
     private GameObject Spawn(string name, Vector3 position, long owner)
