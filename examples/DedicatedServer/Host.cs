@@ -35,7 +35,8 @@ public sealed class Host : IDisposable
         Wait(FrameSeconds);
     }
 
-    public ZDO this[int number] => ZDOMan.instance.GetZDO(numbered[number - 1]);
+    public ZDO this[int number] => number >= 1 && number <= numbered.Count ? ZDOMan.instance.GetZDO(numbered[number - 1])
+        : throw new KeyNotFoundException("no object #" + number + " has been listed");
     public ZNetPeer Peer(long id) => peers[id];
 
     public void Dispose()
