@@ -72,7 +72,7 @@ namespace SolvaVik.Automation
             // Chests arrive nearest first; the first that takes part of the stack wins.
             for (int c = 0; c < job.Chests.Count; c++)
             {
-                Inventory inventory = LoadedChest(job.Chests[c], dropZdo.GetPosition(), job.Range);
+                Inventory inventory = OwnerAutomation.LoadedChest(job.Chests[c], dropZdo.GetPosition(), job.Range);
                 if (inventory == null) continue;
                 bool matching = inventory.CountItems(name) > 0;
                 int room = Room(inventory, item);
@@ -131,21 +131,6 @@ namespace SolvaVik.Automation
                     room += items[i].m_shared.m_maxStackSize - items[i].m_stack;
             room += (inventory.GetWidth() * inventory.GetHeight() - items.Count) * item.m_shared.m_maxStackSize;
             return room;
-        }
-
-        /// <summary>
-        /// The chest's inventory when it is loaded here, owned by this session, closed and within
-        /// range of the given point; otherwise null.
-        /// </summary>
-        private static Inventory LoadedChest(ZDOID id, Vector3 center, float range)
-        {
-            GameObject chestObject = ZNetScene.instance.FindInstance(id);
-            Container container = chestObject == null ? null : chestObject.GetComponent<Container>();
-            ZDO chestZdo = ZDOMan.instance.GetZDO(id);
-            if (container == null || chestZdo == null) return null;
-            if (chestZdo.GetOwner() != ZDOMan.GetSessionID() || chestZdo.GetInt(ZDOVars.s_inUse) != 0) return null;
-            if ((chestZdo.GetPosition() - center).sqrMagnitude > range * range) return null;
-            return container.GetInventory();
         }
     }
 }

@@ -120,7 +120,7 @@ namespace SolvaVik.Automation
         /// The chest's inventory when it is loaded here, owned by this session, closed and within
         /// range of the given point; otherwise null.
         /// </summary>
-        private static Inventory LoadedChest(ZDOID id, Vector3 center, float range)
+        internal static Inventory LoadedChest(ZDOID id, Vector3 center, float range)
         {
             GameObject chestObject = ZNetScene.instance.FindInstance(id);
             Container container = chestObject == null ? null : chestObject.GetComponent<Container>();

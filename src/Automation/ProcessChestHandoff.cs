@@ -15,8 +15,6 @@ namespace SolvaVik.Automation
 
         internal static string Handle(ZPackage request, Action<long, ZDOID> forceSend, out ZDOID chestId, out int token)
         {
-            chestId = ZDOID.None;
-            token = 0;
             // A package handed over in this session was just written, so read from the start.
             request.SetPos(0);
             ZDOID stationId = request.ReadZDOID();

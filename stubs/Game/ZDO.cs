@@ -210,25 +210,14 @@ public sealed class ZDO
 
 public static class ZDOExtraData
 {
-    public enum Type { Int, Long, Float, String, ByteArray }
+    public enum Type { Long }
 
     /// <summary>Ids of every object that holds a value of that type under the key.</summary>
     public static List<ZDOID> GetAllZDOIDsWithHash(Type type, int hash)
     {
         var ids = new List<ZDOID>();
         foreach (ZDO zdo in ZDOMan.instance.GetAll())
-        {
-            if (!zdo.GetValues().TryGetValue(hash, out object value)) continue;
-            bool match = type switch
-            {
-                Type.Int => value is int,
-                Type.Long => value is long,
-                Type.Float => value is float,
-                Type.String => value is string,
-                _ => value is byte[],
-            };
-            if (match) ids.Add(zdo.m_uid);
-        }
+            if (zdo.GetValues().TryGetValue(hash, out object value) && value is long) ids.Add(zdo.m_uid);
         return ids;
     }
 }

@@ -22,13 +22,8 @@ public struct Vector2s
 public struct SimulationDistance
 {
     public int m_nearArea;
-    public int m_distantArea;
 
-    public SimulationDistance(int nearArea, int distantArea, bool includeDistant = false)
-    {
-        m_nearArea = nearArea;
-        m_distantArea = distantArea;
-    }
+    public SimulationDistance(int nearArea, int distantArea, bool includeDistant = false) => m_nearArea = nearArea;
 }
 
 public sealed class ZDOMan
@@ -118,7 +113,6 @@ public sealed class ZNet : MonoBehaviour
     private static readonly DateTime Epoch = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private readonly List<ZNetPeer> peers = new List<ZNetPeer>();
     public bool m_dedicated = true;
-    public long m_worldUID = 1L;
 
     public static ZNet instance { get; private set; }
 
@@ -137,7 +131,7 @@ public sealed class ZNet : MonoBehaviour
     public bool IsServer() => true;
     public bool IsDedicated() => m_dedicated;
     public List<ZNetPeer> GetPeers() => peers;
-    public long GetWorldUID() => m_worldUID;
+    public long GetWorldUID() => 1L;
 
     /// <summary>The game clock, which runs with the engine's clock.</summary>
     public DateTime GetTime() => Epoch.AddSeconds(Time.realtimeSinceStartup);
