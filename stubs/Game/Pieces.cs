@@ -58,14 +58,12 @@ public sealed class ItemDrop : MonoBehaviour
 public sealed class Inventory
 {
     private readonly List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>();
-    private readonly string name;
     private readonly int width;
     private readonly int height;
     internal Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int width, int height)
     {
-        this.name = name;
         this.width = width;
         this.height = height;
     }
