@@ -41,7 +41,7 @@ public sealed class AutoStoreTests : PluginTest
     }
 
     [Fact]
-    public void WaitsWithoutMatchingChestStoresWhatFitsAndNeverStoresUnstackables()
+    public void WaitsWithoutMatchingChestStoresWhatFitsAndNeverStoresUnstackablesOrNoAutoPickup()
     {
         Start();
         // #1 in range holds a sword but no coal; #2 holds coal but lies 22 m from the drop.
@@ -58,6 +58,12 @@ public sealed class AutoStoreTests : PluginTest
         Assert.Equal(500, Held(5, "$item_coal"));
         Assert.Equal(5, Host[6].GetInt(ZDOVars.s_stack));
         Assert.Equal(5, ZNetScene.instance.FindInstance(Host[6].m_uid).GetComponent<ItemDrop>().m_itemData.m_stack);
+
+        // An item that is not picked up automatically is not stored either, though #1 holds it.
+        ZNetScene.instance.GetPrefab("Stone").GetComponent<ItemDrop>().m_autoPickup = false;
+        Run("put #1 Stone 1", "drop Stone 5 3 1", "wait 3");
+        Assert.Equal(5, Host[7].GetInt(ZDOVars.s_stack));
+        Assert.Equal(1, Held(1, "$item_stone"));
     }
 
     [Fact]

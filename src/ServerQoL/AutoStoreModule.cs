@@ -330,7 +330,7 @@ namespace SolvaVik.ServerQoL
 
             bool isPiece = dropZdo.GetBool(ZDOVars.s_piece, false);
             bool isConsumable = loaded.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable;
-            if (!ServerQoLRules.ShouldAutoStoreItem(plugin.AutoStoreEnabledValue, true, isPiece, loaded.m_shared.m_maxStackSize, isConsumable)) return false;
+            if (!ServerQoLRules.ShouldAutoStoreItem(plugin.AutoStoreEnabledValue, prefab.m_autoPickup, isPiece, loaded.m_shared.m_maxStackSize, isConsumable)) return false;
             // Empty stacks are never offered.
             if (loaded.m_stack <= 0) return false;
 

@@ -238,6 +238,9 @@ namespace SolvaVik.ServerQoL
         state.SignId = ZDOID.None;
         sign = CreateHeaderSign(chest, state, plugin);
         if (sign != null) state.SignId = sign.m_uid;
+        // A new sign starts blank, so the cached text is reset to force a write.
+        state.LastRevision = uint.MaxValue;
+        state.LastText = null;
       }
     }
 

@@ -44,7 +44,7 @@ namespace SolvaVik.ServerQoL
         internal static bool ShouldAutoStoreItem(bool enabled, bool autoPickup, bool isPiece,
             int maxStackSize, bool isConsumable)
         {
-            return enabled && GroundStoreRules.IsEligible(isPiece, maxStackSize, isConsumable);
+            return enabled && autoPickup && GroundStoreRules.IsEligible(isPiece, maxStackSize, isConsumable);
         }
 
         internal static bool ShouldUseMatchingAutoStoreTarget(bool matchingAvailable,

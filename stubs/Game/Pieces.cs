@@ -11,6 +11,7 @@ using UnityEngine;
 public sealed class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
+    public bool m_autoPickup = true;
 
     // An item on the ground takes its stack from its data; a new one is stamped with its spawn time.
     [MethodImpl(MethodImplOptions.NoInlining)]
