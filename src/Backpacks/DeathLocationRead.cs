@@ -1,9 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using SolvaVik.Automation;
-using UnityEngine;
-
 namespace SolvaVik.Backpacks
 {
     /// <summary>

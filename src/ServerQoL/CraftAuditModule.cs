@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text;
 using BepInEx;
 using HarmonyLib;
-using UnityEngine;
 
 namespace SolvaVik.ServerQoL
 {

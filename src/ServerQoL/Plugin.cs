@@ -1,9 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using System;
-using System.Reflection;
 using UnityEngine;
 
 namespace SolvaVik.ServerQoL

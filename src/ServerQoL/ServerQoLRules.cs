@@ -1,8 +1,4 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using SolvaVik.Automation;
-using UnityEngine;
 
 namespace SolvaVik.ServerQoL
 {
