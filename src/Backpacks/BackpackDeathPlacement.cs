@@ -18,7 +18,7 @@ namespace SolvaVik.Backpacks
         /// Leading tag on every report; a mismatch in Read marks the report Invalid, so the wire
         /// layout must change together with this value.
         /// </summary>
-        private const int WireMarker = unchecked((int)0x52484231); // "RHB1"
+        private const int WireMarker = 0x52484231; // "RHB1"
         internal static bool Finite(Vector3 point)
         {
             return Coordinate(point.x) && Coordinate(point.y) && Coordinate(point.z);

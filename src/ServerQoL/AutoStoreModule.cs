@@ -408,11 +408,7 @@ namespace SolvaVik.ServerQoL
                 chests.Add(raw);
             }
             chests.Sort((a, b) =>
-            {
-                Vector3 aOffset = a.GetPosition() - position;
-                float aScore = aOffset.sqrMagnitude;
-                return aScore.CompareTo((b.GetPosition() - position).sqrMagnitude);
-            });
+                (a.GetPosition() - position).sqrMagnitude.CompareTo((b.GetPosition() - position).sqrMagnitude));
             // Owner order: the drop's own ZDO owner first, if it owns an eligible chest. Every
             // other owner follows in order of their nearest chest, each listed once.
             List<long> owners = new List<long>();

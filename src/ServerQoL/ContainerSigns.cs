@@ -466,7 +466,7 @@ namespace SolvaVik.ServerQoL
     {
       // The zone x goes in the high 32 bits and y in the low bits. y is cast through uint so a
       // negative value does not sign-extend into x.
-      return (((long)sector.x) << 32) ^ unchecked((uint)sector.y);
+      return ((long)sector.x << 32) ^ (uint)sector.y;
     }
   }
 }

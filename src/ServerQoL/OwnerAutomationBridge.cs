@@ -13,13 +13,13 @@ internal static class OwnerAutomationBridge {
         // Unity's overloaded equality is used, so a destroyed ZNet counts as changed or null. A
         // new session drops all readiness sets and queued automation state, because peer ids from
         // the old session no longer apply.
-        if ((UnityEngine.Object)net != (UnityEngine.Object)lastNet) {
+        if (net != lastNet) {
             lastNet = net; registered = false; ReadyOwners.Clear(); ReadyStoreOwners.Clear(); ReadyHandoffOwners.Clear();
             SolvaVik.Automation.OwnerAutomation.Clear();
             SolvaVik.Automation.LiveAutoStore.Clear();
             SolvaVik.Automation.ProcessChestHandoff.Clear();
         }
-        if ((UnityEngine.Object)net == (UnityEngine.Object)null || !net.IsServer() || (object)ZRoutedRpc.instance == null) return;
+        if (net == null || !net.IsServer() || ZRoutedRpc.instance == null) return;
         // Registration runs once per ZNet instance and is retried each tick until the server and
         // routed RPC exist. Adding handlers again in the same session would register duplicate
         // names.
@@ -54,7 +54,7 @@ internal static class OwnerAutomationBridge {
         return owner == ZDOMan.GetSessionID() || (ReadyHandoffOwners.Contains(owner) && CanRun(owner));
     }
     internal static bool DispatchHandoff(long owner, ZPackage request) {
-        if (!CanHandoff(owner) || (object)ZRoutedRpc.instance == null) return false;
+        if (!CanHandoff(owner) || ZRoutedRpc.instance == null) return false;
         // When the server itself owns the chest, the handoff runs in place. The result is packed
         // as chest id, count, result, the order AutoProcessModule.OnHandoffResult reads for a
         // remote reply.
@@ -71,13 +71,13 @@ internal static class OwnerAutomationBridge {
         return ReadyStoreOwners.Contains(owner) && CanRun(owner);
     }
     internal static bool DispatchStore(long owner, ZPackage job) {
-        if (!CanStore(owner) || (object)ZRoutedRpc.instance == null) return false;
+        if (!CanStore(owner) || ZRoutedRpc.instance == null) return false;
         if (owner == ZDOMan.GetSessionID()) SolvaVik.Automation.LiveAutoStore.Handle(job, Log, result => AutoStoreModule.OnResult(owner, result));
         else ZRoutedRpc.instance.InvokeRoutedRPC(owner, "RHSQOL_StoreJob_v3", job);
         return true;
     }
     internal static ZNetPeer FindPeer(long sender) {
-        if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null) return null;
+        if (ZNet.instance == null) return null;
         // The code walks a copy of the peer list, so the loop does not iterate the live
         // collection. An unknown or disconnected sender gives null.
         foreach (var candidate in new List<ZNetPeer>(ZNet.instance.GetPeers()))
@@ -103,7 +103,7 @@ internal static class OwnerAutomationBridge {
         else ZRoutedRpc.instance.InvokeRoutedRPC(owner, "RHSQOL_AutomationJob_v2", job);
         return true;
     }
-    private static void Log(string text) { if ((UnityEngine.Object)Plugin.Instance != (UnityEngine.Object)null) Plugin.Instance.LogOwnerAutomation(text); }
+    private static void Log(string text) { if (Plugin.Instance != null) Plugin.Instance.LogOwnerAutomation(text); }
 }
 
 }

@@ -158,7 +158,7 @@ namespace SolvaVik.ServerQoL
 
             // Summed in long so large config values cannot overflow before the clamp. With 8
             // initial slots, 4 per boss and 5 bosses, only 2 bosses count, giving 16.
-            long total = (long)initialSlots + (long)slotsPerBoss * defeatedBosses;
+            long total = initialSlots + (long)slotsPerBoss * defeatedBosses;
             if (total < 1)
             {
                 total = 1;
