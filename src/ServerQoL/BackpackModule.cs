@@ -731,51 +731,51 @@ namespace SolvaVik.ServerQoL
             }
 
             int tombstonePrefabHash = StringExtensionMethods.GetStableHashCode(tombstonePrefab.name);
-            ZDO gravesZdo = state.DeathLocation == null || state.DeathLocation.GraveId.IsNone() ?
+            ZDO inventoryGraveZdo = state.DeathLocation == null || state.DeathLocation.GraveId.IsNone() ?
                 null : ZDOMan.instance.GetZDO(state.DeathLocation.GraveId);
             ZDOID inventoryGraveId;
-            Vector3 inventoryGravePosition = BackpackDeathPlacement.Resolve(
-                state.DeathLocation, state.DeathPoint, gravesZdo, state.PlayerId,
+            Vector3 backpackGravePosition = BackpackDeathPlacement.Resolve(
+                state.DeathLocation, state.DeathPoint, inventoryGraveZdo, state.PlayerId,
                 out inventoryGraveId);
-            if (!BackpackDeathPlacement.Finite(inventoryGravePosition))
+            if (!BackpackDeathPlacement.Finite(backpackGravePosition))
             {
                 plugin.LogBackpackError("Death location invalid; original backpack kept intact.");
                 return;
             }
 
-            ZDO inventoryGraveZdo = ZDOMan.instance.CreateNewZDO(
-                inventoryGravePosition, tombstonePrefabHash);
-            if (inventoryGraveZdo == null)
+            ZDO backpackGraveZdo = ZDOMan.instance.CreateNewZDO(
+                backpackGravePosition, tombstonePrefabHash);
+            if (backpackGraveZdo == null)
                 return;
 
-            inventoryGraveZdo.SetPrefab(tombstonePrefabHash);
-            inventoryGraveZdo.SetRotation(Quaternion.identity);
-            inventoryGraveZdo.Persistent = true;
+            backpackGraveZdo.SetPrefab(tombstonePrefabHash);
+            backpackGraveZdo.SetRotation(Quaternion.identity);
+            backpackGraveZdo.Persistent = true;
             ZNetView tombstoneView = tombstonePrefab.GetComponent<ZNetView>();
             if (tombstoneView != null)
             {
-                inventoryGraveZdo.SetType(tombstoneView.m_type);
-                inventoryGraveZdo.SetDistant(tombstoneView.m_distant);
+                backpackGraveZdo.SetType(tombstoneView.m_type);
+                backpackGraveZdo.SetDistant(tombstoneView.m_distant);
             }
-            inventoryGraveZdo.Set(ZDOVars.s_addedDefaultItems, true);
-            inventoryGraveZdo.Set("RHSQOL_RustyBackpack_Grave", true);
+            backpackGraveZdo.Set(ZDOVars.s_addedDefaultItems, true);
+            backpackGraveZdo.Set("RHSQOL_RustyBackpack_Grave", true);
             if (!inventoryGraveId.IsNone())
-                inventoryGraveZdo.Set("RHSQOL_RustyBackpack_DeathAnchor",
+                backpackGraveZdo.Set("RHSQOL_RustyBackpack_DeathAnchor",
                     inventoryGraveId);
-            inventoryGraveZdo.Set(ZDOVars.s_owner, state.PlayerId);
-            inventoryGraveZdo.Set(ZDOVars.s_ownerName,
+            backpackGraveZdo.Set(ZDOVars.s_owner, state.PlayerId);
+            backpackGraveZdo.Set(ZDOVars.s_ownerName,
                 peer.m_playerName + " - Rusty Backpack");
-            SetContainerCustomFields(inventoryGraveZdo, width, height,
+            SetContainerCustomFields(backpackGraveZdo, width, height,
                 peer.m_playerName + " - Rusty Backpack");
-            inventoryGraveZdo.Set(ZDOVars.s_items, SaveInventoryBytes(inventory));
-            inventoryGraveZdo.SetOwner(peer.m_uid);
-            ZDOMan.instance.ForceSendZDO(peer.m_uid, inventoryGraveZdo.m_uid);
+            backpackGraveZdo.Set(ZDOVars.s_items, SaveInventoryBytes(inventory));
+            backpackGraveZdo.SetOwner(peer.m_uid);
+            ZDOMan.instance.ForceSendZDO(peer.m_uid, backpackGraveZdo.m_uid);
 
             // Destroy the old object only after the grave contains an identical item count.
-            if (LoadInventoryFromZdo(inventoryGraveZdo, width, height).NrOfItems() !=
+            if (LoadInventoryFromZdo(backpackGraveZdo, width, height).NrOfItems() !=
                 inventory.NrOfItems())
             {
-                DestroyDedicatedZdo(inventoryGraveZdo);
+                DestroyDedicatedZdo(backpackGraveZdo);
                 plugin.LogBackpackError("Death grave verification failed; original backpack kept intact.");
                 return;
             }
@@ -786,7 +786,7 @@ namespace SolvaVik.ServerQoL
             plugin.LogBackpackInfo("DEATH dropped Rusty Backpack tombstone for " +
                                    peer.m_playerName + " with " + inventory.NrOfItems() +
                                    " item stack(s). inventoryGrave=" + inventoryGraveId +
-                                   " position=" + inventoryGravePosition + ".");
+                                   " position=" + backpackGravePosition + ".");
         }
 
         private static void RememberDeathPoint(DedicatedPlayerState state, ZDO player)

@@ -266,11 +266,11 @@ namespace SolvaVik.ServerQoL
       // Non-persistent, so the signs are not saved with the world and are rebuilt after a restart.
       zdo.Persistent = false;
 
-      ZNetView itemView = signPrefab.GetComponent<ZNetView>();
-      if (itemView != null)
+      ZNetView signView = signPrefab.GetComponent<ZNetView>();
+      if (signView != null)
       {
-        zdo.SetType(itemView.m_type);
-        zdo.SetDistant(itemView.m_distant);
+        zdo.SetType(signView.m_type);
+        zdo.SetDistant(signView.m_distant);
       }
 
       zdo.Set(GeneratedKey, true);

@@ -56,13 +56,13 @@ internal static class OwnerAutomationBridge {
     internal static bool DispatchHandoff(long owner, ZPackage request) {
         if (!CanHandoff(owner) || ZRoutedRpc.instance == null) return false;
         // When the server itself owns the chest, the handoff runs in place. The result is packed
-        // as chest id, count, result, the order AutoProcessModule.OnHandoffResult reads for a
+        // as chest id, token, reason, the order AutoProcessModule.OnHandoffResult reads for a
         // remote reply.
         if (owner == ZDOMan.GetSessionID()) {
-            var r = SolvaVik.Automation.ProcessChestHandoff.Handle(request, (receiver, id) => ZDOMan.instance.ForceSendZDO(receiver, id), out ZDOID chestId, out int count);
-            ZPackage res = new ZPackage();
-            res.Write(chestId); res.Write(count); res.Write(r);
-            AutoProcessModule.OnHandoffResult(owner, res);
+            var reason = SolvaVik.Automation.ProcessChestHandoff.Handle(request, (receiver, id) => ZDOMan.instance.ForceSendZDO(receiver, id), out ZDOID chestId, out int token);
+            ZPackage result = new ZPackage();
+            result.Write(chestId); result.Write(token); result.Write(reason);
+            AutoProcessModule.OnHandoffResult(owner, result);
         } else ZRoutedRpc.instance.InvokeRoutedRPC(owner, "RHSQOL_ProcessChestHandoff_v1", request);
         return true;
     }
