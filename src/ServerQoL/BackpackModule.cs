@@ -760,7 +760,7 @@ namespace SolvaVik.ServerQoL
             backpackGraveZdo.Set(ZDOVars.s_addedDefaultItems, true);
             backpackGraveZdo.Set("RHSQOL_RustyBackpack_Grave", true);
             if (!inventoryGraveId.IsNone())
-                backpackGraveZdo.Set("RHSQOL_RustyBackpack_DeathAnchor",
+                backpackGraveZdo.Set(BackpackDeathPlacement.AnchorKey,
                     inventoryGraveId);
             backpackGraveZdo.Set(ZDOVars.s_owner, state.PlayerId);
             backpackGraveZdo.Set(ZDOVars.s_ownerName,

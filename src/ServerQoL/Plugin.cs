@@ -54,7 +54,7 @@ namespace SolvaVik.ServerQoL
                 "AutoDoors", "DelaySeconds", 5.0f,
                 new ConfigDescription(
                     "How long an open door stays open before the dedicated server closes it.",
-                    new AcceptableValueRange<float>(0.5f, 120.0f)));
+                    new AcceptableValueRange<float>(ServerQoLRules.MinDoorDelay, ServerQoLRules.MaxDoorDelay)));
 
             EternalFiresEnabled = Config.Bind(
                 "EternalFires", "Enabled", true,
@@ -67,7 +67,7 @@ namespace SolvaVik.ServerQoL
                 "AutoProcess", "Range", 4.0f,
                 new ConfigDescription(
                     "Maximum distance in meters from a processing station to an eligible source container.",
-                    new AcceptableValueRange<float>(1.0f, 64.0f)));
+                    new AcceptableValueRange<float>(ServerQoLRules.MinAutoProcessRange, ServerQoLRules.MaxAutoProcessRange)));
             AutoProcessLeaveAtLeastFuel = Config.Bind(
                 "AutoProcess", "LeaveAtLeastFuel", 1,
                 new ConfigDescription(
@@ -96,7 +96,7 @@ namespace SolvaVik.ServerQoL
                 "AutoStore", "Range", 20.0f,
                 new ConfigDescription(
                     "Maximum distance in meters from a dropped item to an eligible chest.",
-                    new AcceptableValueRange<float>(1.0f, 64.0f)));
+                    new AcceptableValueRange<float>(ServerQoLRules.MinAutoStoreRange, ServerQoLRules.MaxAutoStoreRange)));
             AutoStoreMinPlayerDistance = Config.Bind(
                 "AutoStore", "MinPlayerDistance", 4.0f,
                 new ConfigDescription(
