@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using SolvaVik.Automation;
-using UnityEngine;
 using Xunit;
 
 public sealed class AutoProcessTests : PluginTest
